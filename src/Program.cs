@@ -175,6 +175,8 @@ namespace SQLMigrate
 
             if (!Resumed)
             {
+                // Starting over drops the databases and password of a state given up on.
+                _State = new ProgramState();
                 if (_InstanceList32.Count == 0)
                 {
                     MessageBox.Show("There are no 32-bit instances of SQL Server installed on this computer.", AppCaption, MessageBoxButtons.OK, MessageBoxIcon.Error);
