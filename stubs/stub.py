@@ -17,7 +17,7 @@ def record_path(name):
 
 
 def load(name):
-    """The instance's record, or None when it is not installed."""
+    """None when the instance is not installed."""
     if not os.path.exists(record_path(name)):
         return None
     with open(record_path(name)) as f:

@@ -75,8 +75,8 @@ namespace SQLMigrate.Tests
 
             new MainForm().Migrate();
 
-            string data = Path.Combine(_Root, "stub", "x64", "SALES", "DATA") + "/";
-            Assert.Equal("Orders|" + data + "Orders.mdf\nOrders|" + data + "Orders_log.ldf\nStock|" + data + "Stock.mdf\nStock|" + data + "Stock_log.ldf\n", ListFiles());
+            string data = Path.Combine(_Root, "stub", "x64", "SALES", "DATA/");
+            Assert.Equal("Orders|@Orders.mdf\nOrders|@Orders_log.ldf\nStock|@Stock.mdf\nStock|@Stock_log.ldf\n".Replace("@", data), ListFiles());
             Assert.False(File.Exists(Program.StateFile));
         }
 
