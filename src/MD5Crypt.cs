@@ -17,14 +17,14 @@ namespace SQLMigrate
         }
 
         /// <summary>
-        /// Gives back the ASCII text of what Encrypt returned.
+        /// Gives back the UTF-8 text of what Encrypt returned.
         /// </summary>
         internal static string Decrypt(byte[] key, string data)
         {
             byte[] cipher = Convert.FromBase64String(data);
             using (TripleDES des = Create(key))
             using (ICryptoTransform transform = des.CreateDecryptor())
-                return Encoding.ASCII.GetString(transform.TransformFinalBlock(cipher, 0, cipher.Length));
+                return Encoding.UTF8.GetString(transform.TransformFinalBlock(cipher, 0, cipher.Length));
         }
 
         private static TripleDES Create(byte[] key)

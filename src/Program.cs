@@ -214,9 +214,7 @@ namespace SQLMigrate
         /// <returns>Encrypted password</returns>
         public static string EncryptPassword(string Password)
         {
-            // Characters outside ASCII in the password become '?' before encryption, so such a
-            // password won't come back unchanged from DecryptPassword.
-            return MD5Crypt.Encrypt(Encoding.ASCII.GetBytes(ACCTIVATE_KEY), Encoding.ASCII.GetBytes(Password));
+            return MD5Crypt.Encrypt(Encoding.ASCII.GetBytes(ACCTIVATE_KEY), Encoding.UTF8.GetBytes(Password));
         }
     }
 }

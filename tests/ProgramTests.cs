@@ -34,6 +34,7 @@ namespace SQLMigrate.Tests
             string stored = Program.EncryptPassword("s3cret!");
             Assert.NotEqual("s3cret!", stored);
             Assert.Equal("s3cret!", Program.DecryptPassword(stored));
+            Assert.Equal("pässwörd", Program.DecryptPassword(Program.EncryptPassword("pässwörd")));
         }
 
         [Fact]
